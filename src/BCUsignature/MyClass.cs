@@ -33,14 +33,12 @@ namespace BCUsignature
             string String8Bits = UUID;
             byte[] CertUUID = new byte[16];
             int numberChars = 32;
-            string FileName = name;
-            byte[] FileName16B = System.Text.Encoding.Unicode.GetBytes(FileName);
+            byte[] FileName16B = System.Text.Encoding.Unicode.GetBytes(name);
             byte[] Hashsha256 = Hash_bytes;
             ushort j = (ushort)(FileName16B.Length);
             ushort k = (ushort)(Hashsha256.Length);
             byte OTP = Convert.ToByte(Convert.ToInt32(OneTime));
             byte[] AuthenticationRequired = BitConverter.GetBytes(Convert.ToInt32(AR));
-            string PKEY_P12 = Pkey;
             byte i_Sign_v = 1;
             byte i_sizeHash = 0;
 
