@@ -55,10 +55,10 @@ namespace BCUsignature
             byte[] indexHash = BitConverter.GetBytes(k);
             //Copy data to Signer Application
             FileApp[0] = i_Sign_v;
-            FileApp[1] = (byte)indexfilename[0];
-            FileApp[2] = (byte)indexfilename[1];
-            FileApp[3] = (byte)indexHash[0];
-            FileApp[4] = (byte)indexHash[1];
+            FileApp[1] = indexfilename[0];
+            FileApp[2] = indexfilename[1];
+            FileApp[3] = indexHash[0];
+            FileApp[4] = indexHash[1];
             FileApp[5] = OTP;
             AuthenticationRequired.CopyTo(FileApp, 6);
             FileApp[6 + (AuthenticationRequired.Length)] = i_sizeHash;
