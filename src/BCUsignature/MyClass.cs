@@ -35,8 +35,8 @@ namespace BCUsignature
             int numberChars = 32;
             byte[] FileName16B = System.Text.Encoding.Unicode.GetBytes(name);
             byte[] Hashsha256 = Hash_bytes;
-            ushort j = (ushort)(FileName16B.Length);
-            ushort k = (ushort)(Hashsha256.Length);
+            ushort nameLength = (ushort)(FileName16B.Length);
+            ushort hashLength = (ushort)(Hashsha256.Length);
             byte OTP = Convert.ToByte(Convert.ToInt32(OneTime));
             byte[] AuthenticationRequired = BitConverter.GetBytes(Convert.ToInt32(AR));
             byte i_Sign_v = 1;
@@ -51,14 +51,14 @@ namespace BCUsignature
                 CertUUID[i / 2] = Convert.ToByte(String8Bits.Substring(i, 2), 16);
             //build array for the signer
             byte[] FileApp = new byte[6 + (AuthenticationRequired.Length) + 1 + CertUUID.Length + (FileName16B.Length) + (Hashsha256.Length)];
-            byte[] indexfilename = BitConverter.GetBytes(j);
-            byte[] indexHash = BitConverter.GetBytes(k);
+            byte[] nameLengthBytes = BitConverter.GetBytes(nameLength);
+            byte[] hashLengthBytes = BitConverter.GetBytes(hashLength);
             //Copy data to Signer Application
             FileApp[0] = i_Sign_v;
-            FileApp[1] = indexfilename[0];
-            FileApp[2] = indexfilename[1];
-            FileApp[3] = indexHash[0];
-            FileApp[4] = indexHash[1];
+            FileApp[1] = nameLengthBytes[0];
+            FileApp[2] = nameLengthBytes[1];
+            FileApp[3] = hashLengthBytes[0];
+            FileApp[4] = hashLengthBytes[1];
             FileApp[5] = OTP;
             AuthenticationRequired.CopyTo(FileApp, 6);
             FileApp[6 + (AuthenticationRequired.Length)] = i_sizeHash;
