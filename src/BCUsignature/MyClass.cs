@@ -44,7 +44,7 @@ namespace BCUsignature
 
 
             // check UUID size, if it is wrong replace UUID with 32 F
-            if (!(String8Bits.Length == 32))
+            if (!(String8Bits.Length == numberChars))
                 String8Bits = "FFFFFFFFFFFFFFFFFFFFFFFFFFFFFFFF";
             //Convert String8Bits to array bytes
             for (i = 0; i < numberChars; i += 2)
